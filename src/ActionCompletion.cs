@@ -1,0 +1,15 @@
+namespace MitaLia
+{
+    /// <summary>
+    /// Final outcome of a single update action.
+    /// </summary>
+    public enum ActionCompletion
+    {
+        Postponed,
+        Completed,
+        Deleted,
+        Failed,
+        Cancelled,
+        Skipped
+    }
+}

@@ -1,0 +1,12 @@
+namespace MitaLia
+{
+    /// <summary>
+    /// Stages of an automatic run, in order.
+    /// </summary>
+    public enum AutoScanStep
+    {
+        Scan,
+        Install,
+        Complete
+    }
+}
