@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Threading;
 
-using HP.SupportFramework.Localization;
+using MitaLia.Localization;
 
 
 

@@ -295,7 +295,7 @@ namespace MitaLia
         {       
             try
             {
-                if ( SharedCommon.ScanMode == ScanModeEnum.FullScan )
+                if ( SharedCommon.ScanMode == ScanType.Manual )
                 {
                     if (LogUtil.IsDebug)
                     {
@@ -355,7 +355,7 @@ namespace MitaLia
                                 {
                                     LogUtil.LogDebugMessage("Loud install exite code= " + spExitCode.ToString(), LogUtil.IndentType.None);
                                 }
-                                if (update.ActionType == ActionTypeEnum.Driver)
+                                if (update.ActionType == ActionTypeEnum.Update)
                                 {
                                     if ((processList.Count != 1) ||((processList.Count == 1) && (spExitCode != 0)))
                                     {
@@ -657,27 +657,27 @@ namespace MitaLia
                     GetWindowRect(currentwind, out screenRc);
                     r = new System.Drawing.Rectangle(screenRc.Left, screenRc.Top, screenRc.Right - screenRc.Left, screenRc.Bottom - screenRc.Top);
                     screenbounds = System.Windows.Forms.Screen.FromHandle(currentwind).Bounds;
-                    if (DebugLog.IsDebug)
+                    if (LogUtil.IsDebug)
                     {
-                        DebugLog.LogDebugMessage(String.Format("the current screenbounds: height: {0}, width: {1} \n", screenbounds.Height, screenbounds.Width), DebugLog.IndentType.None);
+                        LogUtil.LogDebugMessage(String.Format("the current screenbounds: height: {0}, width: {1} \n", screenbounds.Height, screenbounds.Width), LogUtil.IndentType.None);
                     }
-                    if (DebugLog.IsDebug)
+                    if (LogUtil.IsDebug)
                     {
-                        DebugLog.LogDebugMessage(String.Format("the current foreground app's bounds: height: {0}, width: {1} \n", r.Height, r.Width), DebugLog.IndentType.None);
+                        LogUtil.LogDebugMessage(String.Format("the current foreground app's bounds: height: {0}, width: {1} \n", r.Height, r.Width), LogUtil.IndentType.None);
                     }
                     if (r.Contains(screenbounds))
                     {
-                        if (DebugLog.IsDebug)
+                        if (LogUtil.IsDebug)
                         {
-                            DebugLog.LogDebugMessage("current app is in full screen mode", DebugLog.IndentType.None);
+                            LogUtil.LogDebugMessage("current app is in full screen mode", LogUtil.IndentType.None);
                         }
                         isfullscreen = true;
                     }
                 }
             }
-            if (DebugLog.IsDebug)
+            if (LogUtil.IsDebug)
             {
-                DebugLog.LogDebugMessage("CheckFullScreen return= " + isfullscreen.ToString(), DebugLog.IndentType.None);
+                LogUtil.LogDebugMessage("CheckFullScreen return= " + isfullscreen.ToString(), LogUtil.IndentType.None);
             }
             return isfullscreen;
         }

@@ -1,4 +1,4 @@
-using HP.SupportFramework.Localization;
+using MitaLia.Localization;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;

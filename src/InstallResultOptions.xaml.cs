@@ -1,5 +1,5 @@
 using System;
-using HP.SupportFramework.Localization;
+using MitaLia.Localization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Threading.Tasks;

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using HP.SupportFramework.Localization;
+using MitaLia.Localization;
 
 /// <summary>
 /// LoudInstall.xaml的交互逻辑

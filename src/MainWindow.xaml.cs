@@ -55,7 +55,7 @@ namespace MitaLia
             {
                 this.FlowDirection = System.Windows.FlowDirection.RightToLeft;
             }
-            var translation = HP.SupportFramework.Localization.Translations.Instance;
+            var translation = MitaLia.Localization.Translations.Instance;
             _daiyScanResult = daiyScanResult;
             this.Loaded += MainWindow_Loaded;
             MoveToCenter();

@@ -110,7 +110,7 @@ namespace MitaLia
                     // Interactive mode stores the location in UrlResultUI and other modes in
                     // UrlResult. The executable name is the text after the last '/', for example
                     // "a/b/sp123.exe" gives "sp123.exe", and a location with no '/' is used whole.
-                    if (SharedCommon.ScanMode == ScanModeEnum.Interactive) {
+                    if (SharedCommon.ScanMode == ScanType.Manual) {
                         item.UrlResultUI = result2.Location;
                         item.ExecutableName =
                             item.UrlResultUI.Substring(item.UrlResultUI.LastIndexOf("/") + 1);

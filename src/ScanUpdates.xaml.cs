@@ -22,7 +22,7 @@ namespace MitaLia
         {
             InitializeComponent();
 
-            tbTitle.Text = HP.SupportFramework.Localization.Translations.Instance.GetTranslationFromKey("UPD_Checking");
+            tbTitle.Text = MitaLia.Localization.Translations.Instance.GetTranslationFromKey("UPD_Checking");
             btnNext.Visibility = Visibility.Hidden;
             // The scan display starts on step 1; progress tags [2] to [5] and completion move it
             // to later steps.
@@ -101,7 +101,7 @@ namespace MitaLia
                         {
                             ScanFinished(this, null);
                         }
-                        tbTitle.Text = HP.SupportFramework.Localization.Translations.Instance.GetTranslationFromKey("UPD_Completed");
+                        tbTitle.Text = MitaLia.Localization.Translations.Instance.GetTranslationFromKey("UPD_Completed");
                         //when successful with no failed step, or in weekly or background scan, directly return to the main page without further actions
                         if (((e.IsFailed == false) && (ucScan.FailStep == 0)) || (SharedCommon.ScanMode == ScanType.Weekly) ||
                             (SharedCommon.ScanMode == ScanType.Background))

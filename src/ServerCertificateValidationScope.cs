@@ -94,6 +94,14 @@ namespace MitaLia
             }
         }
 
+        /// <summary>
+        /// True when a certificate subject names the vendor.
+        /// </summary>
+        internal static bool IsVendorSubject(string subject)
+        {
+            return subject.ToLowerInvariant().Contains("examplevendor-corp") || subject.ToLowerInvariant().Contains("o=examplevendor") || subject.ToLowerInvariant().Contains(".intranet.examplevendor.example") || subject.ToLowerInvariant().Contains(".examplevendor.example") || subject.ToLowerInvariant().Contains(".cloud.examplevendor.example");
+        }
+
         public bool ValidateSSLCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             try
@@ -160,7 +168,7 @@ namespace MitaLia
                 string subject = certificate2.Subject;
                 // The subject is lowercased and tested by substring, so a match anywhere in the
                 // distinguished name passes, whichever field holds it.
-                if (subject.ToLowerInvariant().Contains("examplevendor-corp") || subject.ToLowerInvariant().Contains("o=examplevendor") || subject.ToLowerInvariant().Contains(".intranet.examplevendor.example") || subject.ToLowerInvariant().Contains(".examplevendor.example") || subject.ToLowerInvariant().Contains(".cloud.examplevendor.example"))
+                if (IsVendorSubject(subject))
                 {
                     if (request != null && LogUtil.IsDebug)
                     {

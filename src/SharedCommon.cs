@@ -434,7 +434,7 @@ namespace MitaLia
         #endregion
 
         #region Private Helper Methods
-        private static string Set64BitPath()
+        internal static string Set64BitPath()
         {
             // An empty prefix keeps registry paths on the native view on 32-bit systems.
             if (!Is64BitSystem)
@@ -561,5 +561,19 @@ namespace MitaLia
         internal static string DeviceKeyPath { get { return @"Software\" + SharedCommon.Set64BitPath() + @"HP\HPActiveSupport\Devices"; } }
 
         #endregion
+
+        /// <summary>
+        /// Days of the weekly scan, counted from Sunday as UpdateOptions stores them.
+        /// </summary>
+        internal enum DayOfWeek
+        {
+            Sunday = 0,
+            Monday,
+            Tuesday,
+            Wednesday,
+            Thursday,
+            Friday,
+            Saturday
+        }
     }
 }

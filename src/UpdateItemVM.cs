@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.ComponentModel;
 using System.Windows.Data;
-using HP.SupportFramework.Localization;
+using MitaLia.Localization;
 
 
 namespace MitaLia

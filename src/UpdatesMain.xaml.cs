@@ -1,4 +1,4 @@
-using HP.SupportFramework.Localization;
+using MitaLia.Localization;
 using HP.SupportFramework.UI.Controls;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BITS;
 using System.Net;
 using System.ComponentModel;
 using System.IO;

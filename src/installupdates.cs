@@ -1,6 +1,6 @@
 namespace MitaLia
 {
-    using HP.SupportFramework.Localization;
+    using MitaLia.Localization;
     using System.Windows.Media.Animation;
     using System;
     using System.Collections.Generic;

@@ -9,13 +9,13 @@ namespace MitaLia.Localization
     /// Lazy singleton; translations load once for the locale in effect on first use, and later
     /// changes to SharedCommon.Locale are not picked up.
     /// </summary>
-    internal class TranslationManager
+    internal class Translations
     {
         private static Translation _translation;
 
-        private static readonly Lazy<TranslationManager> lazy = new Lazy<TranslationManager>(() => new TranslationManager());
+        private static readonly Lazy<Translations> lazy = new Lazy<Translations>(() => new Translations());
 
-        private TranslationManager()
+        public Translations()
         {
             string json = Encoding.UTF8.GetString(Resource.Translation).Replace("\r\n", String.Empty);
             // Text before the first "[" is dropped so the JSON array parses; a resource with no
@@ -27,7 +27,7 @@ namespace MitaLia.Localization
             _translation = serializer.Deserialize<List<Translation>>(json).Find(o => o.Locale == SharedCommon.Locale);
         }
 
-        internal static TranslationManager Instance
+        internal static Translations Instance
         {
             get { return lazy.Value; }
         }
@@ -35,7 +35,7 @@ namespace MitaLia.Localization
         /// <summary>
         /// Returns an empty string, never null, for an unknown key or locale.
         /// </summary>
-        internal string GetString(string key)
+        internal string GetTranslationFromKey(string key)
         {
             if (_translation != null)
             {
