@@ -450,8 +450,9 @@ namespace MitaLia
             get
             {
                 // Detected by the presence of notepad.exe under syswow64 on the system drive, not
-                // by process or OS bitness.
-                return File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"Windows\syswow64\notepad.exe");
+                // by process or OS bitness. Where the system directory is empty (Mono off Windows)
+                // there is no system drive, so no syswow64.
+                return Environment.SystemDirectory.Length > 0 && File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"Windows\syswow64\notepad.exe");
             }
         }
 
