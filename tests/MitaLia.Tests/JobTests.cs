@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using MitaLia;
@@ -29,18 +28,6 @@ namespace MitaLia.Tests
             return "{\"GUID\":\"" + guid + "\",\"Title\":\"Update " + guid + "\",\"Code\":\"sp" + guid + "\",\"Type\":\"driver\",\"Version\":\"" + version
                 + "\",\"AutoInstall\":1,\"Severity\":" + severity + ",\"Location\":\"" + location + "\",\"SilentInstall\":\"/s\",\"ReturnCodes\":[" + returnCodes
                 + "],\"DetectionKey\":\"" + DetectionKey.Replace("\\", "\\\\") + "\",\"DetectionValue\":\"" + guid + "\"}";
-        }
-
-        private static ScanResultEventArgs RunToCompletion(Detector detector)
-        {
-            ScanResultEventArgs result = null;
-            using (ManualResetEvent completed = new ManualResetEvent(false))
-            {
-                detector.Completed += (sender, e) => { result = e; completed.Set(); };
-                detector.RunAll();
-                Assert.True(completed.WaitOne(TimeSpan.FromSeconds(60)));
-            }
-            return result;
         }
 
         // Job 1: start

@@ -76,6 +76,18 @@ namespace MitaLia.Tests
             };
         }
 
+        internal static ScanResultEventArgs RunToCompletion(Detector detector)
+        {
+            ScanResultEventArgs result = null;
+            using (ManualResetEvent completed = new ManualResetEvent(false))
+            {
+                detector.Completed += (sender, e) => { result = e; completed.Set(); };
+                detector.RunAll();
+                Assert.True(completed.WaitOne(TimeSpan.FromSeconds(60)));
+            }
+            return result;
+        }
+
         /// <summary>
         /// Writes a catalog file and names it in the environment variable the stand-in reads.
         /// </summary>
