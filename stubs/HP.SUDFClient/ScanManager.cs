@@ -86,7 +86,8 @@ namespace HP.SUDFClient
             public string DetectionValue { get; set; }
 
             /// <summary>
-            /// Applicable while the detection value is missing or older than Version.
+            /// Applicable while the detection value is missing or older than Version, compared part by
+            /// dotted part: as numbers where both are, a missing part counting as 0, else as text.
             /// </summary>
             public bool IsApplicable()
             {
@@ -102,12 +103,22 @@ namespace HP.SUDFClient
                 {
                     return true;
                 }
-                Version installedVersion, offeredVersion;
-                if (System.Version.TryParse(installed, out installedVersion) && System.Version.TryParse(Version, out offeredVersion))
+                string[] installedParts = installed.Split('.');
+                string[] offeredParts = (Version ?? "").Split('.');
+                for (int i = 0; i < Math.Max(installedParts.Length, offeredParts.Length); i++)
                 {
-                    return installedVersion < offeredVersion;
+                    string installedPart = i < installedParts.Length ? installedParts[i] : "0";
+                    string offeredPart = i < offeredParts.Length ? offeredParts[i] : "0";
+                    long installedNumber, offeredNumber;
+                    int order = long.TryParse(installedPart, out installedNumber) && long.TryParse(offeredPart, out offeredNumber)
+                        ? installedNumber.CompareTo(offeredNumber)
+                        : string.CompareOrdinal(installedPart, offeredPart);
+                    if (order != 0)
+                    {
+                        return order < 0;
+                    }
                 }
-                return string.CompareOrdinal(installed, Version) < 0;
+                return false;
             }
         }
     }
