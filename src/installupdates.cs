@@ -894,8 +894,7 @@ namespace MitaLia
             {
                 this.ShowReboot();
             }
-
-            if (this.InstallFinished != null)
+            else if (this.InstallFinished != null)
             {
                 this.InstallFinished(this, null);
             }
