@@ -1,6 +1,8 @@
 // Stand-in for the vendor's HP.SupportFramework.UI control library, which no registry serves:
 // the text and button controls are the plain WPF controls they derive from.
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace HP.SupportFramework.UI.Controls
 {
@@ -36,7 +38,21 @@ namespace HP.SupportFramework.UI.Controls
     {
     }
 
+    /// <summary>
+    /// Paints its Background, the window background unless told otherwise, under its content, so
+    /// that it covers the page below and takes the clicks on its empty parts.
+    /// </summary>
     public class OverlayWindow : ContentControl
     {
+        static OverlayWindow()
+        {
+            BackgroundProperty.OverrideMetadata(typeof(OverlayWindow),
+                new FrameworkPropertyMetadata(SystemColors.WindowBrush, FrameworkPropertyMetadataOptions.AffectsRender));
+        }
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            drawingContext.DrawRectangle(Background, null, new Rect(RenderSize));
+        }
     }
 }
