@@ -11,7 +11,7 @@ using Xunit;
 namespace MitaLia.Tests
 {
     /// <summary>
-    /// One test a job of shared/JOBS.md, through the code under the job's view.
+    /// One test a job, through the code under the job's view.
     /// </summary>
     public class JobTests : TestEnvironment
     {
