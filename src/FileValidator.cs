@@ -50,12 +50,12 @@ namespace MitaLia
             string[] HPDirs = new string[]
             {
                 full_path_to_check,
-                Directory.GetParent(Environment.CurrentDirectory).FullName,
+                Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).FullName,
             };
 
             foreach (string HPDir in HPDirs)
             {
-                if (fileName.ToLowerInvariant().Contains(HPDir.ToLowerInvariant()))
+                if (fileName.ToLowerInvariant().StartsWith(HPDir.ToLowerInvariant().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                     return true;
             }           
             

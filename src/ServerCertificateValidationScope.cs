@@ -121,8 +121,8 @@ namespace MitaLia
                 if (SslPolicyErrors.None != sslPolicyErrors)
                 {
                     // Only chain errors are inspected per status entry. If the flag is set but no
-                    // entry reports an error, or the chain is null, control falls through to the
-                    // subject check.
+                    // entry reports an error, or the chain is null, the certificate is still
+                    // rejected as a chain error.
                     if ((SslPolicyErrors.RemoteCertificateChainErrors & sslPolicyErrors) != 0)
                     {
                         if (chain != null && chain.ChainStatus != null)
@@ -144,6 +144,9 @@ namespace MitaLia
                                 }
                             }
                         }
+
+                        _ErrorType = 1;
+                        return false;
                     }
                     else
                     {

@@ -97,9 +97,9 @@ namespace MitaLia
         private const ulong LOCAL_FILE_SIZE_VALID_BUT_NOT_CHECKED = 0;
 
         /// <summary>
-        /// currently used by WebDownloader only.
+        /// currently used by WebDownloader only, one for each download.
         /// </summary>
-        private static Timer jobTimer = null;
+        private Timer jobTimer = null;
 
         /// <summary>
         /// used by WebDownloader, and other methods.
@@ -179,10 +179,9 @@ namespace MitaLia
             }
             else
             {
-                // A non-WebException error, such as an IO failure, makes this cast null and throws
-                // inside the completion callback. With a cancel, Response is null, so only the
-                // status and the -2 code apply.
-                HttpWebResponse response = (HttpWebResponse)(e.Error as WebException).Response;
+                // A non-WebException error, such as an IO failure, has no response. With a cancel,
+                // Response is null, so only the status and the -2 code apply.
+                HttpWebResponse response = (e.Error as WebException)?.Response as HttpWebResponse;
 
                 if (response != null)
                 {
@@ -343,9 +342,8 @@ namespace MitaLia
             try
             {
                 // Log base 1024 gives the unit index. For example, 1536 gives mag 1, 1536/1024 =
-                // 1.5 and the text "1.5 KB". A value of 0 gives negative infinity and -2147483648
-                // after the cast, and the catch turns that into an empty string.
-                int mag = (int)Math.Log(value, 1024);
+                // 1.5 and the text "1.5 KB". A value of 0 has no logarithm and is shown in bytes.
+                int mag = value == 0 ? 0 : (int)Math.Log(value, 1024);
                 decimal adjustedSize = (decimal)value / (1L << (mag * 10));
 
                 return String.Format("{0:n1} {1}", adjustedSize, SizeSuffixes[mag]);
@@ -384,7 +382,7 @@ namespace MitaLia
                     // we need to set the download size only in the first iteration 
                     // or set it to the actual value returned by BITS
                     // a -1 value indicates we don't know the size - still
-                    if (DownloadSize == 0 && size != (uint)BG_SIZE_UNKNOWN)
+                    if (DownloadSize == 0 && size != (ulong)BG_SIZE_UNKNOWN)
                     {
                         DownloadSize = size;
 
@@ -439,10 +437,10 @@ namespace MitaLia
             {
                 try
                 {
-                    // The COM reference is released before Cancel is called on it, so Cancel
-                    // throws and the catch raises completion directly.
-                    Marshal.ReleaseComObject(downloadJob);
+                    // The job is cancelled before its COM reference is released; if Cancel throws,
+                    // the catch raises completion directly.
                     downloadJob.Cancel();
+                    Marshal.ReleaseComObject(downloadJob);
                     downloadJob = null;
                 }
                 catch (Exception)
@@ -486,8 +484,7 @@ namespace MitaLia
 
         /// <summary>
         /// Blocks by polling every 10 ms until a completion path clears _isDownloading or a cancel
-        /// is requested. The disk-space and start-failure paths never clear the flag, so in those
-        /// cases only a cancel ends the wait.
+        /// is requested.
         /// </summary>
         public void DownloadFileSync()
         {
@@ -582,15 +579,16 @@ namespace MitaLia
         private void DownloadFileStarterThread()
         {
             UInt64 size = 0;
-            // When disk space is short, OnDownloadComplete is raised directly without a null
-            // check, so a subscriber is required. RaiseCompletionEvent is bypassed, so no tracking
-            // call is sent and the file is left as it is.
+            // When disk space is short, OnDownloadComplete is raised directly. RaiseCompletionEvent
+            // is bypassed, so no tracking call is sent and the file is left as it is.
             if (!CheckDiskSpace(out size))
             {
                 _downloadGUID = Guid.NewGuid().ToString();
                 ErrorCode = "-1";
                 DownloadStatus = DownloadStatusType.NoEnoughDiskSpace;
-                OnDownloadComplete(this, null);
+                if (OnDownloadComplete != null)
+                    OnDownloadComplete(this, null);
+                _isDownloading = false;
                 
                 return;
             }
@@ -771,7 +769,9 @@ namespace MitaLia
                     if (LogUtil.IsDebug)
                         LogUtil.LogDebugMessage("Exception initiating download: " + ex.Message, LogUtil.IndentType.None);
                     DownloadStatus = DownloadStatusType.Failed;
-                    OnDownloadComplete(this, null);
+                    if (OnDownloadComplete != null)
+                        OnDownloadComplete(this, null);
+                    _isDownloading = false;
                     return;
                 }
             }
@@ -927,7 +927,13 @@ namespace MitaLia
                             }
                             catch { }
                         }
-                        if (downloadState == BG_JOB_STATE.BG_JOB_STATE_ERROR ||
+                        if (IsCancelled)
+                        {
+                            ErrorCode = "-2";
+                            DownloadStatus = DownloadStatusType.Cancelled;
+                            RaiseCompletionEvent();
+                        }
+                        else if (downloadState == BG_JOB_STATE.BG_JOB_STATE_ERROR ||
                             downloadState == BG_JOB_STATE.BG_JOB_STATE_CANCELLED || isDownloading)
                         {
                             if (jobTimer != null)
@@ -939,7 +945,7 @@ namespace MitaLia
                                 jobTimer = null;
                             }
                             //switch job to webclient
-                            ErrorCode = "";
+                            ErrorCode = "0";
                             TransferType = TRANSFER_TYPE_WEBCLIENT;
                             DownloadByWebClient();
                         }
@@ -1121,12 +1127,14 @@ namespace MitaLia
                     fileInfoObj.Attributes = FileAttributes.Normal;
                     fileInfoObj.Delete();
 
-                    // Spins without a sleep until the file is gone. Only a cancel breaks out, so a
-                    // file that is never deleted keeps this loop running.
-                    while (File.Exists(LocalfilePath))
+                    // Waits up to about 3 seconds for a pending delete to finish; a cancel breaks
+                    // out at once.
+                    int waitCount = 0;
+                    while (File.Exists(LocalfilePath) && waitCount++ < 300)
                     {
                         if (IsCancelled)
                             break;
+                        Thread.Sleep(10);
                     }
 
                     break;
@@ -1207,7 +1215,8 @@ namespace MitaLia
                     try
                     {
                         string remotefile = RemoteFileUrl + "?jobId=" + _downloadGUID + "&status=" + errorCode + FtpTrackingInfo;
-                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(remotefile);
+                        // An ftp URL is reported over http, as GetFileSizeFromServer asks for its size.
+                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(remotefile.Replace("ftp://", "http://"));
                         string proxyPath = SharedCommon.ProxyString;
 
                         if (string.IsNullOrEmpty(proxyPath))
@@ -1246,10 +1255,6 @@ namespace MitaLia
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>
-        /// jobTimer is static, so disposing any instance stops the timer of whichever download
-        /// created it last.
-        /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (jobTimer != null)
