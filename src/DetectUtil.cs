@@ -100,13 +100,13 @@ namespace MitaLia
                     {
                         bool isDetected = printerUpdatesList.Find(o => o.SerialNumber == issue.SerialNumber && o.SoftwareID == issue.SoftwareID) != null;
                         issue.IsPending = false;
+                        // Saves the original issue, with IsPending cleared, before SaveResult saves
+                        // the copy with the new result over it.
+                        FileUtil.SaveToFile(new List<Update> { issue }, false, issue.SerialNumber);
                         SaveResult(issue, isDetected);
                         ReportUtil.SendUpdateIISLog(issue, true);
 
                         ReportUtil.SendUpdateIISLog(issue, false);
-                        // Saves the original issue, with IsPending cleared, next to the copy that
-                        // SaveResult saves.
-                        FileUtil.SaveToFile(new List<Update> { issue }, false, issue.SerialNumber);
 
                     }
                 }
@@ -156,9 +156,9 @@ namespace MitaLia
                 {
                     DateTime lasttShutdown = GetLastSystemShutdown();
                     // The cast throws when StatusChangeDate is null, and the catch leaves
-                    // InstallTime at 0. The shutdown time is local while StatusChangeDate is set
-                    // from UtcNow.
-                    copy.InstallTime = (int)Math.Ceiling((lasttShutdown - (DateTime)copy.StatusChangeDate).TotalSeconds);
+                    // InstallTime at 0. The local shutdown time is turned to UTC, as
+                    // StatusChangeDate is set from UtcNow.
+                    copy.InstallTime = (int)Math.Ceiling((lasttShutdown.ToUniversalTime() - (DateTime)copy.StatusChangeDate).TotalSeconds);
                 }
                 catch { }
             }
@@ -199,6 +199,7 @@ namespace MitaLia
 
             RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKey);
             object value = key.GetValue(ValueName);
+            key.Close();
             DateTime dateTime = DateTime.MinValue;
 
             // ShutdownTime is a FILETIME represented as an 8-byte byte array.
@@ -242,6 +243,7 @@ namespace MitaLia
                 TimeSpan span = TimeSpan.FromSeconds(uptime.NextValue());
                 DateTime sysUpTime = DateTime.Now;
                 sysUpTime = sysUpTime.Subtract(span);
+                uptime.Dispose();
                 return sysUpTime;
             }
             catch
@@ -256,6 +258,7 @@ namespace MitaLia
                 uptimeResult = ManagementDateTimeConverter.ToDateTime(managementObject.Properties["LastBootUpTime"].Value.ToString());
                 break;
             }
+            managementObjectSearcher.Dispose();
 
             return uptimeResult;
         }

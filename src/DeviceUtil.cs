@@ -41,6 +41,7 @@ namespace MitaLia
                 if (key != null)
                 {
                     object devValue = key.GetValue(name);
+                    key.Close();
                     // A missing value and an empty value both come back as "", so the two cannot
                     // be told apart.
                     return (devValue != null) ? devValue.ToString() : "";
@@ -77,6 +78,7 @@ namespace MitaLia
                     if (key != null)
                     {
                         object serialNumber = key.GetValue("SerialNumber");
+                        key.Close();
                         _currentPCsn = (serialNumber != null) ? serialNumber.ToString() : "";
                     }
 
@@ -407,6 +409,7 @@ namespace MitaLia
                         serialNumberList.Add(keyName);
                     }
                 }
+                key.Close();
             }
 
             return serialNumberList;

@@ -24,7 +24,7 @@ namespace MitaLia
 
         /// <summary>
         /// Reorders the collection in place with Move, so observers see moves rather than a reset.
-        /// With duplicate items, IndexOf finds only the first, so the order can come out wrong.
+        /// Each item is looked for among the places not yet sorted, so duplicates keep their count.
         /// </summary>
         public static void Sort<T>(this ObservableCollection<T> collection, Comparison<T> comparison)
         {
@@ -33,7 +33,7 @@ namespace MitaLia
 
             for (int i = 0; i < sortedList.Count(); i++)
             {
-                collection.Move(collection.IndexOf(sortedList[i]), i);
+                collection.Move(i + collection.Skip(i).ToList().IndexOf(sortedList[i]), i);
             }
         }
         /// <summary>

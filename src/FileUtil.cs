@@ -243,7 +243,8 @@ namespace MitaLia
                                 });
                                 if (device != null)
                                 {
-                                    tempList.AddRange(device.Updates);
+                                    if (device.Updates != null)
+                                        tempList.AddRange(device.Updates);
                                     SharedCommon.CurrentDeviceLastCheck = device.LastScanDate;
                                     // Normalized to UTC so it compares directly with the UtcNow
                                     // values written by SaveToFile.
@@ -522,7 +523,7 @@ namespace MitaLia
                     || item.PostponeStatus != IssueResult.Unknown
                     || (item.SPSize != "0" && !string.IsNullOrEmpty(item.SPSize) && !item.IsPending))
                 {
-                    string curId = !string.IsNullOrEmpty(item.SPName) ? item.SPName : item.SoftwareID;
+                    string curId = item.ActionSource == ActionSourceEnum.SSF ? item.SoftwareID : item.SPName;
                     var tempUpdate = returnList.Find(delegate (DeviceUpdateInterchange o)
                     {
                         // For the current PC, rows match on the software id alone. For other
@@ -662,7 +663,7 @@ namespace MitaLia
             {
                 var list = update.StatusHistory;
                 var history = list.FirstOrDefault(o =>
-                    o.Result == newHistory.Result && o.Result == newHistory.Result);
+                    o.Result == newHistory.Result && o.Status == newHistory.Status);
                 if (history != null)
                 {
                     history.ChangeDate = newHistory.ChangeDate;

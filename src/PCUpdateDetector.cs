@@ -151,10 +151,10 @@ namespace MitaLia
             param.Optin = SharedCommon.OptinString;
             param.SessionID = SharedCommon.SessionID;
 
-            _scanManager.ScanSUDFUpdateAsync(param);
-            // The flag is set only after the async call returns, so a completion that fires first
-            // could be followed by Wait spinning forever.
+            // The flag is set before the async call, so a completion that fires first still
+            // clears it for Wait.
             _isRunning = true;
+            _scanManager.ScanSUDFUpdateAsync(param);
         }
 
         /// <summary>

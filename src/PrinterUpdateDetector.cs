@@ -39,6 +39,8 @@ namespace MitaLia
         public void RunAll()
         {
             _isRunning = true;
+            _isFailed = false;
+            _isCancelled = false;
             var worker = new BackgroundWorker();
             worker.DoWork += Worker_DoWork;
             worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
@@ -189,12 +191,11 @@ namespace MitaLia
                             if (LogUtil.IsDebug) {
                                 LogUtil.LogDebugMessage("MD5 valid: " + isValidMD5.ToString());
                             }
-                            // Reads the process architecture variable, so a 32-bit process on a
-                            // 64-bit OS counts as not 64-bit. If the variable is missing, this
-                            // throws and the entry is skipped.
-                            bool is64 = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE").Contains("64");
+                            // The bitness of the OS, not of this process, so a 32-bit process on a
+                            // 64-bit OS is offered the x64 drivers.
+                            bool is64 = Environment.Is64BitOperatingSystem;
                             if (LogUtil.IsDebug) {
-                                LogUtil.LogDebugMessage("Current process architecture is 64: " + is64.ToString());
+                                LogUtil.LogDebugMessage("Current OS architecture is 64: " + is64.ToString());
                             }
 
                             if (isValidMD5) {
@@ -248,7 +249,7 @@ namespace MitaLia
 
         /// <summary>
         /// Progress step "[5]" is sent just before Completed. Failure and cancellation come from
-        /// instance flags, so a reused detector carries them over.
+        /// instance flags, which RunAll clears.
         /// </summary>
         private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -291,7 +292,10 @@ namespace MitaLia
         private Guid ToGuid(string stringToGUID)
         {
             byte[] stringbytes = Encoding.UTF8.GetBytes(stringToGUID);
-            byte[] hashedBytes = new SHA1CryptoServiceProvider().ComputeHash(stringbytes);
+            byte[] hashedBytes;
+            using (SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider()) {
+                hashedBytes = sha1.ComputeHash(stringbytes);
+            }
             Array.Resize(ref hashedBytes, 16);
             return new Guid(hashedBytes);
         }
