@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -34,7 +35,24 @@ namespace MitaLia
         {
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += Worker_DoWork;
+            worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
             worker.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// A detector that could not be made or started ends the scan as failed, unless the scan
+        /// has already reported its end (step 6).
+        /// </summary>
+        private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null && ucScan.ExcutingStep != 6)
+            {
+                if (_detector != null)
+                {
+                    _detector.Completed -= Detector_Completed;
+                }
+                Detector_Completed(this, new ScanResultEventArgs(new List<Update>(), true, false));
+            }
         }
 
         private void Worker_DoWork(object sender, DoWorkEventArgs e)
@@ -143,8 +161,11 @@ namespace MitaLia
 
         private void btnStop_Click(object sender, RoutedEventArgs e)
         {
-            // Throws if Stop is clicked before Worker_DoWork has created the detector.
-            _detector.Stop();
+            // The detector is null while Worker_DoWork has not created it yet.
+            if (_detector != null)
+            {
+                _detector.Stop();
+            }
             ((MainWindow)Application.Current.MainWindow).ccOverlay.Content = null;
         }
     }

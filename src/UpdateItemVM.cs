@@ -423,7 +423,7 @@ namespace MitaLia
 
 		/// <summary>
 		/// Uses the status change date and falls back to the detected date. If both are null the
-		/// cast throws and DateTime.Now is returned, so such rows sort as newest.
+		/// cast throws and DateTime.MaxValue is returned, so such rows sort as newest.
 		/// </summary>
 		public DateTime DateForSort
 		{
@@ -439,7 +439,7 @@ namespace MitaLia
 				}
 				catch
 				{
-					return DateTime.Now;
+					return DateTime.MaxValue;
 				}
 			}
 		}

@@ -40,10 +40,10 @@ namespace MitaLia
             cbDay.ItemsSource = translater.GetTranslationFromKey("SET_ANAL_Days").Split(',').ToList(); 
             cbTime.ItemsSource = translater.GetTranslationFromKey("TIME_Ranges").Split(',').ToList();
 
-            // Setting these indexes fires the selection handlers, which overwrite the stored day
-            // and time with 0.
-            cbDay.SelectedIndex = 0;
-            cbTime.SelectedIndex = 0;
+            // Setting these indexes fires the selection handlers, which store the same day and time
+            // again.
+            cbDay.SelectedIndex = SharedCommon.ScanDayofWeekSetting;
+            cbTime.SelectedIndex = SharedCommon.ScanTimeSetting;
 
             tbContinue.Text = translater.GetTranslationFromKey("GLB_DashboardItemCaption_RefreshTips").ToUpperInvariant();
 
@@ -94,9 +94,8 @@ namespace MitaLia
 
         private void cbTime_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // This does not call SetNextScanDate, so the shown date changes only when the day
-            // selection changes.
             SharedCommon.ScanTimeSetting = cbTime.SelectedIndex;      
+            SetNextScanDate();
         }
 
         /// <summary>

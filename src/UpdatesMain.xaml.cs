@@ -26,6 +26,7 @@ namespace MitaLia
         private ObservableCollection<UpdateItemVM> _logUpdateList;
         private bool _isFirstLoad = true;
         private string _tmpInstallLevel;
+        private bool _isReloadPending;
 
         #endregion
 
@@ -94,23 +95,26 @@ namespace MitaLia
         /// </summary>
         public void LoadData()
         {
-            // Snapshot of the install level taken at load time. Unchecking auto-install restores
-            // this value, so it must be captured before the checkbox can change the level to "2".
-            _tmpInstallLevel = SharedCommon.InstallLevel;
+            // Snapshot of the install level taken at the first load. Unchecking auto-install
+            // restores this value, so it must be captured before the checkbox can change the level
+            // to "2".
+            if (_isFirstLoad)
+            {
+                _tmpInstallLevel = SharedCommon.InstallLevel;
+            }
             _mainWindow.ccLoading.Content = new Loading();
             _mainWindow.ccLoading.Visibility = Visibility.Visible;
 
             // remove existing elements
             _activeUpdateList.Clear();
             _logUpdateList.Clear();
-            DateTime deadline = DateTime.Now.AddSeconds(5);
 
-            // Waits for a still-running load to finish, polling every 500 ms for up to 5 seconds.
-            // This blocks the calling (UI) thread. If the worker is still busy after the deadline,
-            // the RunWorkerAsync call below throws InvalidOperationException.
-            while (_loadWorker.IsBusy && (DateTime.Now < deadline))
+            // A still-running load completes on this (UI) thread, so it is not waited for here:
+            // its completion starts this load instead.
+            if (_loadWorker.IsBusy)
             {
-                System.Threading.Thread.Sleep(500);
+                _isReloadPending = true;
+                return;
             }
 
             _loadWorker.RunWorkerAsync();
@@ -121,7 +125,15 @@ namespace MitaLia
         /// </summary>
         private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            var updatesList = e.Result as List<Update>;
+            if (_isReloadPending)
+            {
+                _isReloadPending = false;
+                LoadData();
+                return;
+            }
+
+            // A failed load shows an empty list.
+            var updatesList = e.Error == null ? e.Result as List<Update> : new List<Update>();
 
             // Load date values from uiSettings
             bool bLastCheck = !string.IsNullOrEmpty(SharedCommon.LastCheck);
