@@ -254,6 +254,7 @@ namespace MitaLia
                                 {
                                     update.Result = IssueResult.FailTimeout;
                                 }
+                                process.Dispose();
                             }
                             else
                             {
@@ -286,7 +287,7 @@ namespace MitaLia
                 {
                     LogUtil.LogDebugMessage("Exception when install a softpaq:" + ex.Message, LogUtil.IndentType.None);
                 }
-                update = null;
+                update.Result = IssueResult.FailInstall;
             }
             return update;
         }
@@ -372,6 +373,7 @@ namespace MitaLia
                         {
                             update.Result = IssueResult.FailTimeout;
                         }
+                        processList.ForEach(o => o.Dispose());
                     }
                 }
             }
@@ -564,8 +566,7 @@ namespace MitaLia
                 if (File.Exists(extratePath))
                 {
                     process1.Start();
-                    process1.WaitForExit(900000);
-                    return true;
+                    return process1.WaitForExit(900000);
                 }
             }
             catch (Exception ex)

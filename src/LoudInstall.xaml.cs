@@ -50,6 +50,7 @@ namespace MitaLia
                     LogUtil.LogDebugMessage("Loud installation timeout.");
                 update.Result = IssueResult.FailTimeout;
             }       
+            this._source.Cancel();
 
             // Loud install result type.
             this.ShowResultOption(update);

@@ -146,6 +146,8 @@ namespace MitaLia
             try
             {
                 TaskSchedulerClass sched = new TaskSchedulerClass();
+                if (!sched.Connected)
+                    connectSched(sched);
                 ITaskFolder folder = null;
                 folder = sched.GetFolder("\\HP\\HP Support Assistant");
 
@@ -165,11 +167,12 @@ namespace MitaLia
                 info.CreateNoWindow = true;
                 info.WindowStyle = ProcessWindowStyle.Hidden;
 
+                StopTask(strName);
+
                 Process process = new Process() { StartInfo = info };
                 process.Start();
                 process.WaitForExit();
-
-                StopTask(strName);
+                process.Dispose();
             }
         }
 
@@ -543,7 +546,7 @@ namespace MitaLia
                             logonTrigger.EndBoundary = strExpireTime;
                             task.Settings.IdleSettings.RestartOnIdle = false;
                             task.Settings.IdleSettings.StopOnIdleEnd = false;
-                            task.Settings.StartWhenAvailable = false;
+                            task.Settings.StartWhenAvailable = string.Compare(strName, "First Boot", true) == 0;
                             task.Settings.RunOnlyIfIdle = false;
                         }
                         break;

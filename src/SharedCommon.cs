@@ -174,6 +174,7 @@ namespace MitaLia
                     if (regHPASR != null)
                     {
                         object sysidObj = regHPASR.GetValue("SysID");
+                        regHPASR.Close();
                         asrSysID = (sysidObj == null) ? "" : sysidObj.ToString();
                     }
                 }
@@ -327,7 +328,9 @@ namespace MitaLia
             {
                    // Throws if the SystemRestore key is absent; a missing RPSessionInterval value
                    // counts as disabled.
-                   object RestorePointCreationFrequency = (Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore")).GetValue("RPSessionInterval") ?? "";
+                   RegistryKey systemRestoreKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore");
+                   object RestorePointCreationFrequency = systemRestoreKey.GetValue("RPSessionInterval") ?? "";
+                   systemRestoreKey.Close();
 
                 // Any value whose text contains the digit "1" counts as enabled.
                 if (!RestorePointCreationFrequency.ToString().Contains("1"))
@@ -533,10 +536,11 @@ namespace MitaLia
                         // install.
                         managementBaseObject["RestorePointType"] = 0;
                         managementBaseObject["EventType"] = 100;
-                        // Any WMI failure, including missing rights or System Restore being off,
-                        // comes back as false rather than an exception.
-                        managementClass.InvokeMethod("CreateRestorePoint", managementBaseObject, null);
-                        return true;
+                        // Any WMI failure, including missing rights, comes back as false rather than
+                        // an exception; a refusal, such as System Restore being off, comes back as a
+                        // nonzero ReturnValue.
+                        ManagementBaseObject outParams = managementClass.InvokeMethod("CreateRestorePoint", managementBaseObject, null);
+                        return Convert.ToUInt32(outParams["ReturnValue"]) == 0;
                     }
                     catch
                     {

@@ -134,7 +134,8 @@ namespace MitaLia
 
             if (!e.Cancelled && !_isCancelled)
             {
-                List<Update> installlist = e.Result as List<Update>;
+                // A worker that failed shows the results it got so far.
+                List<Update> installlist = e.Error == null ? e.Result as List<Update> : _installList;
 
                 var mainWindow = Application.Current.MainWindow as MainWindow;
                 mainWindow.ccOverlay.Content = null;
