@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using MitaLia;
@@ -163,6 +164,55 @@ namespace MitaLia.Tests
             Assert.Equal(IssueResult.FailDownload, InstallHelper.InstallSoftpaq(neverDownloaded, false).Result);
         }
 
+        // Job 5: install, downloads that cannot start, fail or come with no length
+        [Fact]
+        public void DownloadsEndWhenTheyCannotRunAndKeepTheSizeTheyWereGiven()
+        {
+            WebDownloader noSpace = new WebDownloader();
+            noSpace.RemoteFileUrl = "http://127.0.0.1:1/sp1.exe";
+            noSpace.LocalfilePath = Path.Combine(Folder, "sp1.exe");
+            noSpace.DownloadSizeAdvisory = ulong.MaxValue / 2;
+            Assert.True(Task.Run(() => noSpace.DownloadFileSync()).Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(WebDownloader.DownloadStatusType.NoEnoughDiskSpace, noSpace.DownloadStatus);
+
+            WebDownloader ftp = new WebDownloader();
+            ftp.RemoteFileUrl = "ftp://127.0.0.1:1/sp2.exe";
+            ftp.LocalfilePath = Path.Combine(Folder, "sp2.exe");
+            Assert.True(Task.Run(() => ftp.DownloadFileSync()).Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(WebDownloader.DownloadStatusType.Failed, ftp.DownloadStatus);
+
+            using (LoopbackServer server = new LoopbackServer(new Dictionary<string, byte[]> { { "/sp3.exe", new byte[4096] } }, true))
+            {
+                WebDownloader unknownSize = new WebDownloader();
+                unknownSize.RemoteFileUrl = server.BaseUrl + "/sp3.exe";
+                unknownSize.LocalfilePath = Path.Combine(Folder, "sp3.exe");
+                unknownSize.DownloadSizeAdvisory = 4096;
+                unknownSize.DownloadFileSync();
+                Assert.Equal(4096UL, unknownSize.DownloadSize);
+            }
+        }
+
+        // Job 10: restart prompt
+        [Fact]
+        public void RebootTaskRunsOnlyAProgramInTheProductFolders()
+        {
+            string trusted = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\HP\\HP Support Framework";
+            string separator = Path.DirectorySeparatorChar.ToString();
+            string workingFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Folder;
+            try
+            {
+                Assert.True(FileValidator.VerifyFilePath(trusted + separator + "MitaLia.exe"));
+                Assert.False(FileValidator.VerifyFilePath(trusted + " Copy" + separator + "MitaLia.exe"));
+                Assert.False(FileValidator.VerifyFilePath(Path.Combine(Folder, "x") + trusted + separator + "MitaLia.exe"));
+                Assert.False(FileValidator.VerifyFilePath(Path.Combine(Path.GetTempPath(), "other", "MitaLia.exe")));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingFolder;
+            }
+        }
+
         // Job 11: after a restart
         [Fact]
         public void AfterARestartPendingInstallsAreChecked()
@@ -187,6 +237,20 @@ namespace MitaLia.Tests
             Assert.Equal(IssueResult.NewDetected, retried.Result);
             Assert.Equal(1, retried.SilentFailCount);
             Assert.Equal(1, retried.LoudFailCount);
+
+            // A printer's pending install that its rescan no longer lists.
+            SharedCommon.SerialNumberToScan = PrinterSerial;
+            SetCatalog("SSF_CATALOG", "[]");
+            Update printerDriver = NewUpdate("driver", PrinterSerial);
+            printerDriver.ActionType = ActionTypeEnum.PrinterDriver;
+            printerDriver.IsPending = true;
+            FileUtil.SaveToFile(new List<Update> { printerDriver }, true, PrinterSerial);
+            File.SetLastWriteTime(SharedCommon.UPDATE_FILE_PATH, DateTime.Now.AddDays(-1));
+
+            Assert.True(new DetectUtil().ValidateCompletedUpdates());
+
+            Update driver = Assert.Single(FileUtil.LoadFromFile(new List<string> { PrinterSerial }));
+            Assert.Equal(IssueResult.SuccessNoReboot, driver.Result);
         }
 
         // Jobs 13 and 8: summary on exit, auto-install
@@ -199,7 +263,13 @@ namespace MitaLia.Tests
             update.CanBeDetected = false;
             update.SPExitCode = "0";
             update.InstallHistory.Add(new InstallHistory { InstallDate = DateTime.UtcNow, Result = IssueResult.SuccessNoReboot });
-            FileUtil.SaveToFile(new List<Update> { update }, true, PcSerial);
+            // Failed once, then skipped: both report UserCancelled, as detected and as ignored.
+            Update skipped = NewUpdate("b");
+            skipped.Result = skipped.PostponeStatus = IssueResult.Skipped;
+            skipped.CanBeDetected = false;
+            skipped.InstallHistory.Add(new InstallHistory { InstallDate = DateTime.UtcNow.AddDays(-1), Result = IssueResult.FailInstall });
+            skipped.InstallHistory.Add(new InstallHistory { InstallDate = DateTime.UtcNow, Result = IssueResult.Skipped });
+            FileUtil.SaveToFile(new List<Update> { update, skipped }, true, PcSerial);
             SharedCommon.InstallLevel = "1";
             SharedCommon.IsInstallHappened = true;
 
@@ -209,12 +279,14 @@ namespace MitaLia.Tests
             HPSAUpdateData summary = new JavaScriptSerializer().Deserialize<HPSAUpdateData>(json);
             Assert.Equal("1", summary.InstallLevel);
             Assert.True(summary.AutoInstall);
-            DeviceUpdateInterchange entry = Assert.Single(summary.Updates);
-            Assert.Equal("spa", entry.SoftwareId);
+            Assert.Equal(2, summary.Updates.Count);
+            DeviceUpdateInterchange entry = summary.Updates.Find(o => o.SoftwareId == "spa");
             DeviceUpdateStatusHistoryInterchange history = Assert.Single(entry.StatusHistory);
             Assert.Equal((int)IssueResult.SuccessNoReboot, history.Result);
             Assert.Equal((int)Status.Detected, history.Status);
             Assert.Equal(0, history.Result2);
+            List<DeviceUpdateStatusHistoryInterchange> skippedHistory = summary.Updates.Find(o => o.SoftwareId == "spb").StatusHistory;
+            Assert.Equal(new[] { (int)Status.Detected, (int)Status.Ignored }, skippedHistory.ConvertAll(o => o.Status));
         }
 
         // Job 15: texts

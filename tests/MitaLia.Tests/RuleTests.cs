@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using MitaLia;
@@ -15,6 +17,20 @@ namespace MitaLia.Tests
     /// </summary>
     public class RuleTests : TestEnvironment
     {
+        /// <summary>
+        /// A self-signed certificate, without its key, whose subject names the vendor.
+        /// </summary>
+        private const string VendorCertificate =
+            "MIICVjCCAb+gAwIBAgIUBM4phR7CYNSj+PRILa/f1sJqWQEwDQYJKoZIhvcNAQELBQAwPDEWMBQGA1UECgwNZXhhbXBsZXZlbmRv"
+            + "cjEiMCAGA1UEAwwZd3d3LmV4YW1wbGV2ZW5kb3IuZXhhbXBsZTAgFw0yNjEyMTMxMzQ3MThaGA8yMTI2MTExOTEzNDcxOFowPDEW"
+            + "MBQGA1UECgwNZXhhbXBsZXZlbmRvcjEiMCAGA1UEAwwZd3d3LmV4YW1wbGV2ZW5kb3IuZXhhbXBsZTCBnzANBgkqhkiG9w0BAQEF"
+            + "AAOBjQAwgYkCgYEApXdCiLBVYZCp3YOYwKBc7vp3FXxu8cd98z9SsHXk3fbew63DkYWUPwUwesRHp7bIyeKXGuqdZNnH1xgcLk4s"
+            + "HnNmh6vTkoJQ4bpIvbD5yOR5gXg9U0eKmFuKMITkfohDlQJEMPmjZSTh8PGOugK1Mg2wes18CmfQdYWyWkyHe0ECAwEAAaNTMFEw"
+            + "HQYDVR0OBBYEFF8SDzVDL7Be6iyspp8VcXK9i18IMB8GA1UdIwQYMBaAFF8SDzVDL7Be6iyspp8VcXK9i18IMA8GA1UdEwEB/wQF"
+            + "MAMBAf8wDQYJKoZIhvcNAQELBQADgYEAGJH/XaCsiAN5goaCy163PJgxOynSQc+V5bBMaT5H53yEYyh7bhOIpcET7QTAHMbshk5k"
+            + "67/DKSE3VX6gvPHC/MbtNdzcsd6AI7tYi/dPgiyoD/j5E3erJb0Y5HWpsjr8Au1XV4lILzxlt17GT2yTLQLZm0KMgT2239s7t5pd"
+            + "nB4=";
+
         [Fact]
         public void RescanKeepsPostponementsAndCountersAndMarksMissingUpdatesUndetectable()
         {
@@ -107,6 +123,10 @@ namespace MitaLia.Tests
             rows.Sort(UpdateItemVM.SortByDate);
             Assert.Equal(new[] { "b", "a", "a", "z" }, rows.Select(o => o.Title));
             Assert.Equal(ActionImportanceEnum.Recommended, rows[1].ActionItemImportance);
+
+            var equalItems = new ObservableCollection<int> { 2, 1, 2, 1 };
+            equalItems.Sort((x, y) => x.CompareTo(y));
+            Assert.Equal(new[] { 1, 1, 2, 2 }, equalItems);
         }
 
         [Fact]
@@ -161,6 +181,18 @@ namespace MitaLia.Tests
                 Assert.Equal("", WebUtil.GetCheckSum(template, "ob-2", out cdn, "drv.exe", true));
                 Assert.Equal("", cdn);
             }
+        }
+
+        [Fact]
+        public void CertificateWithAChainErrorIsRefusedWhateverItsSubject()
+        {
+            X509Certificate certificate = new X509Certificate(Convert.FromBase64String(VendorCertificate));
+            ServerCertificateValidationScope scope = new ServerCertificateValidationScope();
+
+            Assert.True(scope.ValidateSSLCertificate(null, certificate, null, SslPolicyErrors.None));
+            Assert.False(scope.ValidateSSLCertificate(null, certificate, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.Equal(1, scope.ErrorType);
+            Assert.False(scope.ValidateSSLCertificate(null, certificate, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
         }
 
         [Fact]

@@ -100,16 +100,19 @@ namespace MitaLia.Tests
     }
 
     /// <summary>
-    /// An HTTP server on 127.0.0.1 serving the given paths; any other path is 404.
+    /// An HTTP server on 127.0.0.1 serving the given paths, chunked (with no length) if asked;
+    /// any other path is 404.
     /// </summary>
     internal sealed class LoopbackServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, byte[]> _files;
+        private readonly bool _chunked;
 
-        public LoopbackServer(Dictionary<string, byte[]> files)
+        public LoopbackServer(Dictionary<string, byte[]> files, bool chunked = false)
         {
             _files = files;
+            _chunked = chunked;
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -138,7 +141,14 @@ namespace MitaLia.Tests
                 byte[] body;
                 if (_files.TryGetValue(context.Request.Url.AbsolutePath, out body))
                 {
-                    context.Response.ContentLength64 = body.Length;
+                    if (_chunked)
+                    {
+                        context.Response.SendChunked = true;
+                    }
+                    else
+                    {
+                        context.Response.ContentLength64 = body.Length;
+                    }
                     if (context.Request.HttpMethod != "HEAD")
                     {
                         context.Response.OutputStream.Write(body, 0, body.Length);
