@@ -37,14 +37,13 @@ namespace MitaLia
         /// </summary>
         private void Sm_ScanAllProgressChanged(object sender, ScanProgressChangedEventArgs e)
         {
-            bool flag = true;
+            bool status = true;
 
             if (e.UserState != null) {
-                flag = (bool)e.UserState;
+                status = (bool)e.UserState;
             }
 
-            ScanProgressEventArgs args = new ScanProgressEventArgs(e.ScanEventDetails, flag);
-            this.ProgessChanged?.Invoke(this, args);
+            this.ProgessChanged?.Invoke(this, new ScanProgressEventArgs(e.ScanEventDetails, status));
         }
 
         /// <summary>
@@ -56,35 +55,35 @@ namespace MitaLia
             List<Update> actions = new List<Update>();
             // Failure is flagged when the scan reported an error and again below when saving the
             // results fails; cancellation is passed on separately.
-            bool flag = e.Error != null;
+            bool isFailed = e.Error != null;
             string serialNumber = DeviceUtil.GetCurrentPCSerialNumber();
 
             if (!e.Cancelled && (e.Error == null)) {
                 foreach (IScanResult result in e.ScanResult) {
                     Update item = new Update();
-                    // Assumes every result is a SUDFUpdateResult; any other type leaves result2
+                    // Assumes every result is a SUDFUpdateResult; any other type leaves updateResult
                     // null and throws on the next property read.
-                    SUDFUpdateResult result2 = result as SUDFUpdateResult;
+                    SUDFUpdateResult updateResult = result as SUDFUpdateResult;
                     item.SerialNumber = serialNumber;
                     item.Guid = result.GUID;
-                    item.Symptom = result2.Title;
-                    item.AdditionalInfo = result2.Description;
+                    item.Symptom = updateResult.Title;
+                    item.AdditionalInfo = updateResult.Description;
                     item.ActionType = ActionTypeEnum.Update;
                     item.IsApplicable = true;
                     item.IsRebootRequired = false;
                     item.Result = IssueResult.NewDetected;
                     item.SPExitCode = "";
-                    item.SilentInstallString = result2.SilentInstall;
-                    item.SPName = result2.Code;
+                    item.SilentInstallString = updateResult.SilentInstall;
+                    item.SPName = updateResult.Code;
                     item.SPSize = "";
-                    item.SPType = result2.Type;
+                    item.SPType = updateResult.Type;
                     // A case-insensitive "bios" package type marks the update as a BIOS exception.
                     item.IsBiosException = item.SPType.Equals ("bios", StringComparison.InvariantCultureIgnoreCase);
-                    item.SPVersion = result2.Version;
-                    item.CategoryRaw = result2.Category;
+                    item.SPVersion = updateResult.Version;
+                    item.CategoryRaw = updateResult.Category;
                     item.CanBeDetected = true;
                     // An AutoInstall value of 0 marks the package as an exception SP.
-                    item.ExceptionSP = result2.AutoInstall == 0;
+                    item.ExceptionSP = updateResult.AutoInstall == 0;
                     item.Mode = "";
                     item.Auto = "";
                     item.DetectedDate = DateTime.UtcNow;
@@ -93,7 +92,7 @@ namespace MitaLia
 
                     // Severity 1, 2 and 3 map to Critical, Recommended and Optional; any other
                     // value leaves ActionImportance at its default.
-                    switch (result2.Severity) {
+                    switch (updateResult.Severity) {
                     case 1:
                         item.ActionImportance = ActionImportanceEnum.Critical;
                         break;
@@ -111,29 +110,28 @@ namespace MitaLia
                     // UrlResult. The executable name is the text after the last '/', for example
                     // "a/b/sp123.exe" gives "sp123.exe", and a location with no '/' is used whole.
                     if (SharedCommon.ScanMode == ScanType.Manual) {
-                        item.UrlResultUI = result2.Location;
+                        item.UrlResultUI = updateResult.Location;
                         item.ExecutableName =
                             item.UrlResultUI.Substring(item.UrlResultUI.LastIndexOf("/") + 1);
                     } else {
-                        item.UrlResult = result2.Location;
+                        item.UrlResult = updateResult.Location;
                         item.ExecutableName = item.UrlResult.Substring(item.UrlResult.LastIndexOf("/") + 1);
                     }
 
-                    SetReturnCodes(item, result2.ReturnCodes);
+                    SetReturnCodes(item, updateResult.ReturnCodes);
                     actions.Add(item);
                 }
 
                 // Sizes are saved before the list is written, so the saved file carries them.
                 WebUtil.SaveActionsSizeWithResultUseCDN (actions);
                 if (!FileUtil.SaveToFile(actions, true, serialNumber)) {
-                    flag = true;
+                    isFailed = true;
                 }
             }
 
             // Clearing the flag before raising Completed releases any thread waiting in Wait.
             _isRunning = false;
-            ScanResultEventArgs arg = new ScanResultEventArgs(actions, flag, e.Cancelled);
-            Completed?.Invoke(this, arg);
+            Completed?.Invoke(this, new ScanResultEventArgs(actions, isFailed, e.Cancelled));
         }
 
         /// <summary>
@@ -184,26 +182,26 @@ namespace MitaLia
         private void SetReturnCodes(Update action, List<string> codeList)
         {
             if (codeList != null) {
-                foreach (string str in codeList) {
-                    string[] strArray = str.Split(new char[] { ':' });
-                    if (strArray.Length == 3) {
-                        string item = strArray[0];
-                        string str3 = strArray[1];
-                        string str4 = strArray[2];
-                        if ((string.Compare(str3, "S", true) == 0) && (string.Compare(str4, "R", true) == 0)) {
-                            action.RebootSuccessReturnCode = action.RebootSuccessReturnCode + item + ";";
+                foreach (string returnCode in codeList) {
+                    string[] parts = returnCode.Split(new char[] { ':' });
+                    if (parts.Length == 3) {
+                        string code = parts[0];
+                        string outcome = parts[1];
+                        string reboot = parts[2];
+                        if ((string.Compare(outcome, "S", true) == 0) && (string.Compare(reboot, "R", true) == 0)) {
+                            action.RebootSuccessReturnCode = action.RebootSuccessReturnCode + code + ";";
                         }
 
-                        if ((string.Compare(str3, "S", true) == 0) && (string.Compare(str4, "N", true) == 0)) {
-                            action.NoRebootSuccessReturnCode = action.NoRebootSuccessReturnCode + item + ";";
+                        if ((string.Compare(outcome, "S", true) == 0) && (string.Compare(reboot, "N", true) == 0)) {
+                            action.NoRebootSuccessReturnCode = action.NoRebootSuccessReturnCode + code + ";";
                         }
 
-                        if ((string.Compare(str3, "C", true) == 0) && (string.Compare(str4, "N", true) == 0)) {
-                            action.NoRebootCancelReturnCode = action.NoRebootCancelReturnCode + item + ";";
+                        if ((string.Compare(outcome, "C", true) == 0) && (string.Compare(reboot, "N", true) == 0)) {
+                            action.NoRebootCancelReturnCode = action.NoRebootCancelReturnCode + code + ";";
                         }
 
-                        if ((string.Compare(str3, "F", true) == 0) && (string.Compare(str4, "N", true) == 0)) {
-                            action.NoRebootFailureReturnCode = action.NoRebootFailureReturnCode + item + ";";
+                        if ((string.Compare(outcome, "F", true) == 0) && (string.Compare(reboot, "N", true) == 0)) {
+                            action.NoRebootFailureReturnCode = action.NoRebootFailureReturnCode + code + ";";
                         }
                     }
                 }
