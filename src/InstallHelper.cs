@@ -164,19 +164,19 @@ namespace MitaLia
                             }
                             isExtract = ExtractSoftPaq(update.ExecutableName, tmpDirSP);
                         }
-                        string[] str = update.SilentInstallString.Split('"');
+                        string[] silentParts = update.SilentInstallString.Split('"');
                         string fileName = "";
                         string arguments = "";
                         string spExitCode = "";
                         if (isExtract)
                         {
                             bool isValid = false;
-                            if ((str != null) && (str.Length > 1))
+                            if ((silentParts != null) && (silentParts.Length > 1))
                             {
                                 //if the SilentInstallString is not valid, need to double check 
-                                if (str[1].ToLower().Contains(".exe") || str[1].ToLower().Contains(".msi"))
+                                if (silentParts[1].ToLower().Contains(".exe") || silentParts[1].ToLower().Contains(".msi"))
                                 {
-                                    fileName = str[1];
+                                    fileName = silentParts[1];
                                     try
                                     {
                                         if (File.Exists(workingFolder + "\\" + fileName))
@@ -197,7 +197,7 @@ namespace MitaLia
                                         isValid = false;
                                     }
 
-                                    string arg = update.SilentInstallString.Replace(str[1], "");
+                                    string arg = update.SilentInstallString.Replace(silentParts[1], "");
                                     if (arg.Length > 4)
                                     {
                                         arg = arg.Remove(0, 2);
@@ -233,7 +233,7 @@ namespace MitaLia
                                 {
                                     LogUtil.LogDebugMessage("Set a timeout.", LogUtil.IndentType.None);
                                 }
-                                bool appExited = process.WaitForExit(1800000);
+                                bool appExited = process.WaitForExit(SharedCommon.UPDATE_INSTALL_TIMEOUT);
                                 try
                                 {
                                     spExitCode = process.ExitCode.ToString();
@@ -398,7 +398,7 @@ namespace MitaLia
             while (!process.HasExited)//process hasn't exit
             {
                 Thread.Sleep(1000);
-                if ((DateTime.Now - startTime).TotalMilliseconds > 1800000)
+                if ((DateTime.Now - startTime).TotalMilliseconds > SharedCommon.UPDATE_INSTALL_TIMEOUT)
                 {
                     return int.MaxValue;
                 }
@@ -524,10 +524,10 @@ namespace MitaLia
 
         private static bool ExtractSoftPaq(string spName, string tmpDir)
         {
-            FileStream SemiTmpfileStream = null;
+            FileStream extractorStream = null;
             string tmpRootFolder = Path.GetPathRoot(Environment.CurrentDirectory) + "\\swsetup\\tmp\\";           
             string tmpFolder = tmpRootFolder + "\\" + Guid.NewGuid().ToString("n").Substring(0, 8);
-            string unextract_dir = tmpFolder + "\\" + spName;
+            string softPaqCopy = tmpFolder + "\\" + spName;
 
             try
             {
@@ -539,11 +539,11 @@ namespace MitaLia
             try
             {
                 Directory.CreateDirectory(tmpFolder);
-                File.Copy(tmpDir + spName, unextract_dir);
-                string extratePath = Environment.CurrentDirectory + "\\Extract.exe";
-                SemiTmpfileStream = new System.IO.FileStream(extratePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                SemiTmpfileStream.Lock(0, SemiTmpfileStream.Length);
-                if ((!FileValidator.VerifyHPSignature(unextract_dir)) || (!FileValidator.VerifyHPSignature(extratePath)))// just in case the signverify thread can't get the unlock
+                File.Copy(tmpDir + spName, softPaqCopy);
+                string extractorPath = Environment.CurrentDirectory + "\\Extract.exe";
+                extractorStream = new System.IO.FileStream(extractorPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                extractorStream.Lock(0, extractorStream.Length);
+                if ((!FileValidator.VerifyHPSignature(softPaqCopy)) || (!FileValidator.VerifyHPSignature(extractorPath)))// just in case the signverify thread can't get the unlock
                 {
                     return false;
                 }
@@ -556,17 +556,17 @@ namespace MitaLia
                 {
                     Directory.Delete(workingFolder, true);                  
                 }
-                ProcessStartInfo processInfo1 = new ProcessStartInfo();
-                Process process1 = new Process();
-                processInfo1.FileName = extratePath;                
-                processInfo1.Arguments = "/E /L " + workingFolder + " " + unextract_dir;
-                processInfo1.CreateNoWindow = true;
-                processInfo1.WindowStyle = ProcessWindowStyle.Hidden;
-                process1.StartInfo = processInfo1;
-                if (File.Exists(extratePath))
+                ProcessStartInfo processInfo = new ProcessStartInfo();
+                Process process = new Process();
+                processInfo.FileName = extractorPath;                
+                processInfo.Arguments = "/E /L " + workingFolder + " " + softPaqCopy;
+                processInfo.CreateNoWindow = true;
+                processInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo = processInfo;
+                if (File.Exists(extractorPath))
                 {
-                    process1.Start();
-                    return process1.WaitForExit(900000);
+                    process.Start();
+                    return process.WaitForExit(900000);
                 }
             }
             catch (Exception ex)
@@ -578,10 +578,10 @@ namespace MitaLia
             }
             finally
             {
-                if (SemiTmpfileStream != null)
+                if (extractorStream != null)
                 {
-                    SemiTmpfileStream.Unlock(0, SemiTmpfileStream.Length);
-                    SemiTmpfileStream.Dispose();
+                    extractorStream.Unlock(0, extractorStream.Length);
+                    extractorStream.Dispose();
                 }
                 if (Directory.Exists(tmpRootFolder))
                 {
