@@ -98,7 +98,7 @@ namespace MitaLia
                 if (update.ExceptionSP == false)
                 {
                     update.Result = IssueResult.NewDetected;
-                    update.Auto = (int)SharedCommon.ScanMode == 0 ? "0" : "1";
+                    update.Auto = SharedCommon.ScanMode == ScanType.Manual ? "0" : "1";
                     _installList.Add(update);
 
                     //DownloadItem用来更新UI的进度条
@@ -221,7 +221,7 @@ namespace MitaLia
                     }
 
                     //该扫描模式下，之前已被标记为需非静默安装
-                    bool isManualCancelTimoutBefore = ((int)SharedCommon.ScanMode == 0 && _loudInstallList.Contains(_installList[index].Guid));
+                    bool isManualCancelTimoutBefore = (SharedCommon.ScanMode == ScanType.Manual && _loudInstallList.Contains(_installList[index].Guid));
 
                     //Manual 扫描下 BIOS，UI方式进行安装
                     bool isManualBios = (_installList[index].IsBiosException && SharedCommon.ScanMode == ScanType.Manual);
@@ -346,9 +346,9 @@ namespace MitaLia
         private bool CheckSoftpaqNeededToInstall(Update item)
         {
             // 尚未安装且可检测的，检测是否仍需安装
-            if ((int)item.ActionType == 0
+            if (item.ActionType == ActionTypeEnum.Update
                 && item.Result == IssueResult.NewDetected
-                && (int)item.PostponeStatus == 0
+                && item.PostponeStatus == IssueResult.NewDetected
                 && item.CanBeDetected
                 && !new PCUpdateDetector().RunSingle(item.Guid)
                 && !_isCancelled)
@@ -417,7 +417,7 @@ namespace MitaLia
             SecureString checkSum = null;
             string sFTPLoc = string.Empty;
 
-            if ((int)SharedCommon.ScanMode == 0 && !string.IsNullOrEmpty(downloadItem.UrlResultUI))
+            if (SharedCommon.ScanMode == ScanType.Manual && !string.IsNullOrEmpty(downloadItem.UrlResultUI))
             {
                 sFTPLoc = downloadItem.UrlResultUI;
             }
@@ -453,8 +453,7 @@ namespace MitaLia
                 cdn = downloadItem.Cdn;
                 if (checkSum == null || checkSum.Length == 0)
                 {
-                    string checksumUrl = "https://support.vendor.example/core-services/checksum/%country%/%lang%/%itemid%";
-                    checkSum = SharedCommon.StringToSecureString(WebUtil.GetCheckSum(checksumUrl, downloadItem.SoftwareID, out cdn, downloadItem.ExecutableName, true));
+                    checkSum = SharedCommon.StringToSecureString(WebUtil.GetCheckSum(SharedCommon.MD5_URL, downloadItem.SoftwareID, out cdn, downloadItem.ExecutableName, true));
                 }
 
                 if (!string.IsNullOrEmpty(cdn))
@@ -464,7 +463,7 @@ namespace MitaLia
 
             }
 
-            if (sFTPLoc.Contains("ftp.vendor.example"))
+            if (sFTPLoc.Contains(SharedCommon.FTP_SERVER))
             {
                 sFTPLoc = sFTPLoc.Replace(url_base, "http://downloads.vendor.example");
             }
@@ -487,14 +486,14 @@ namespace MitaLia
                 _downloader = new WebDownloader();
                 _downloader.RemoteFileUrl = downloadItem.UrlResult;
 
-                ulong fileSizeDouble = 0;
-                ulong.TryParse(downloadItem.SPSize, out fileSizeDouble);
-                _downloader.DownloadSizeAdvisory = fileSizeDouble;
+                ulong fileSize = 0;
+                ulong.TryParse(downloadItem.SPSize, out fileSize);
+                _downloader.DownloadSizeAdvisory = fileSize;
 
-                _downloader.RetryDelay = (uint)((int)SharedCommon.ScanMode == 0 ? 10 : 120);
-                _downloader.NoProgressTimeout = (uint)((int)SharedCommon.ScanMode == 0 ? 10 * 60 : 5 * 24 * 60 * 60);
+                _downloader.RetryDelay = (uint)(SharedCommon.ScanMode == ScanType.Manual ? 10 : 120);
+                _downloader.NoProgressTimeout = (uint)(SharedCommon.ScanMode == ScanType.Manual ? 10 * 60 : 5 * 24 * 60 * 60);
                 _downloader.IsManual = SharedCommon.ScanMode == ScanType.Manual;
-                _downloader.FtpTrackingInfo = "&source=HPSA" + ((int)SharedCommon.ScanMode == 0 ? "&auto=0" : "&auto=1");
+                _downloader.FtpTrackingInfo = "&source=HPSA" + (SharedCommon.ScanMode == ScanType.Manual ? "&auto=0" : "&auto=1");
                 _downloader.LocalfilePath = Path.GetTempPath() + downloadItem.ExecutableName;
                 _downloader.OnDownloadProgress += Downloader_OnDownloadProgress;
                 if (_downloader.RemoteFileUrl.ToLower().StartsWith("http"))
@@ -538,7 +537,7 @@ namespace MitaLia
                 if (LogUtil.IsDebug)
                     LogUtil.LogDebugMessage("Download finished: " + _downloader.DownloadStatus.ToString());
 
-                if ((int)_downloader.DownloadStatus < 7)
+                if (_downloader.DownloadStatus < WebDownloader.DownloadStatusType.Downloaded)
                 {
                     result = false;
                 }
@@ -777,8 +776,7 @@ namespace MitaLia
                     }
 
                     // Save file
-                    List<Update> lstReport = new List<Update> { item };
-                    FileUtil.SaveToFile(lstReport, false, item.SerialNumber);
+                    FileUtil.SaveToFile(new List<Update> { item }, false, item.SerialNumber);
                 }
             }
             catch (Exception e)
@@ -911,7 +909,7 @@ namespace MitaLia
                 if (!InstallHelper.CheckFullScreen())
                 {
                     System.Windows.Application.Current.MainWindow.Hide();
-                    if ((int)SharedCommon.ScanMode == 0)
+                    if (SharedCommon.ScanMode == ScanType.Manual)
                     {
                         new Reboot().Show();
                         return;

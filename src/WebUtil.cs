@@ -123,7 +123,7 @@ namespace MitaLia
         }
 
         /// <summary>
-        /// The address installupdates.StartDownload downloads the update from.
+        /// The address InstallUpdates.StartDownload downloads the update from.
         /// </summary>
         private static string GetDownloadUrl(Update update)
         {
