@@ -154,11 +154,11 @@ namespace MitaLia
             {
                 try
                 {
-                    DateTime lasttShutdown = GetLastSystemShutdown();
+                    DateTime lastShutdown = GetLastSystemShutdown();
                     // The cast throws when StatusChangeDate is null, and the catch leaves
                     // InstallTime at 0. The local shutdown time is turned to UTC, as
                     // StatusChangeDate is set from UtcNow.
-                    copy.InstallTime = (int)Math.Ceiling((lasttShutdown.ToUniversalTime() - (DateTime)copy.StatusChangeDate).TotalSeconds);
+                    copy.InstallTime = (int)Math.Ceiling((lastShutdown.ToUniversalTime() - (DateTime)copy.StatusChangeDate).TotalSeconds);
                 }
                 catch { }
             }
@@ -271,11 +271,11 @@ namespace MitaLia
             {
                 LogUtil.LogDebugMessage("Enter IsSystemRestarted");
             }
-            DateTime? lastGARRIRARunTime = SharedCommon.LastUpdateFileChangeDate;
+            DateTime? lastUpdateFileChangeDate = SharedCommon.LastUpdateFileChangeDate;
 
             if (LogUtil.IsDebug)
             {
-                LogUtil.LogDebugMessage("LastGARRIRARunTime= " + lastGARRIRARunTime);
+                LogUtil.LogDebugMessage("LastUpdateFileChangeDate= " + lastUpdateFileChangeDate);
             }
 
             if (LogUtil.IsDebug)
@@ -284,7 +284,7 @@ namespace MitaLia
             }
 
             // No recorded file change, or a change at or before boot, counts as a restart.
-            if (!lastGARRIRARunTime.HasValue || ((DateTime)lastGARRIRARunTime <= lastBootTime))
+            if (!lastUpdateFileChangeDate.HasValue || lastUpdateFileChangeDate <= lastBootTime)
             {
                 if (LogUtil.IsDebug)
                 {

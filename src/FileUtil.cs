@@ -21,7 +21,7 @@ namespace MitaLia
         /// Makes the read-merge-write in SaveToFile one step, so two concurrent saves cannot both
         /// read the old file and then overwrite each other's merge.
         /// </summary>
-        private static readonly object __lock = new object();
+        private static readonly object _saveLock = new object();
 
         /// <summary>
         /// Rebuilds the summary from the stored updates of the current PC and the known serial
@@ -65,13 +65,13 @@ namespace MitaLia
                 try
                 {
                     JavaScriptSerializer jss = new JavaScriptSerializer();
-                    string str = DataProtectUtil.Encrypt(jss.Serialize(hpsaDataLight));
+                    string encrypted = DataProtectUtil.Encrypt(jss.Serialize(hpsaDataLight));
 
                     if (!Directory.Exists(SharedCommon.DEVICE_FOLDER_PATH))
                     {
                         Directory.CreateDirectory(SharedCommon.DEVICE_FOLDER_PATH);
                     }
-                    File.WriteAllText(SharedCommon.UPDATE_SIMPLE_FILE_PATH, str);
+                    File.WriteAllText(SharedCommon.UPDATE_SIMPLE_FILE_PATH, encrypted);
                 }
                 catch
                 {
@@ -127,7 +127,7 @@ namespace MitaLia
         /// </summary>
         internal static bool SaveToFile(List<Update> list, bool fromScan, string sn)
         {
-            lock (__lock)
+            lock (_saveLock)
             {
                 try
                 {
@@ -588,7 +588,7 @@ namespace MitaLia
             }
             update.DateSaved = changeDateTime.ToString("s");
 
-            int result = unchecked((int)action.Result);
+            int result = (int)action.Result;
             int status = (int)Status.Detected;
             switch (action.Result)
             {
@@ -636,12 +636,12 @@ namespace MitaLia
                     break;
             }
 
-            int spStatuCode;
-            int? spStatu = null;
+            int exitCode;
+            int? spExitCode = null;
             // Result2 stays null unless SPExitCode parses as an integer.
-            if (int.TryParse(action.SPExitCode,out spStatuCode))
+            if (int.TryParse(action.SPExitCode,out exitCode))
             {
-                spStatu = spStatuCode;
+                spExitCode = exitCode;
             }
 
             var newHistory = new DeviceUpdateStatusHistoryInterchange
@@ -649,7 +649,7 @@ namespace MitaLia
                 ChangeDate = changeDateTime.ToString("s"),
                 Result = result,
                 Status = status,
-                Result2 = spStatu,
+                Result2 = spExitCode,
             };
 
             if (update.StatusHistory == null)
