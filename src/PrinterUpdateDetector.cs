@@ -77,34 +77,34 @@ namespace MitaLia
             // values joined together.
             Dictionary<string, List<Update>> cache = new Dictionary<string, List<Update>>();
 
-            foreach (string s in snList) {
+            foreach (string serialNumber in snList) {
                 List<Update> issues = new List<Update>();
-                string productLine = DeviceUtil.GetDeviceKeyValue("ProductLineCode", s);
-                string productNumber = DeviceUtil.GetDeviceKeyValue("ProductNumber", s);
+                string productLine = DeviceUtil.GetDeviceKeyValue("ProductLineCode", serialNumber);
+                string productNumber = DeviceUtil.GetDeviceKeyValue("ProductNumber", serialNumber);
                 string productFeature = "";
 
-                if (!string.IsNullOrEmpty(DeviceUtil.GetDeviceKeyValue("SamsungSerial", s))) {
+                if (!string.IsNullOrEmpty(DeviceUtil.GetDeviceKeyValue("SamsungSerial", serialNumber))) {
                     productFeature = "samsung";
                 }
 
-                string productNumberOnly = productLine + productNumber + productFeature;
+                string cacheKey = productLine + productNumber + productFeature;
 
-                if (cache.ContainsKey(productNumberOnly)) {
+                if (cache.ContainsKey(cacheKey)) {
                     // ToList copies only the list; the Update objects are shared. Setting
                     // SerialNumber here therefore also changes the cached entries and the lists
                     // already saved for earlier printers.
-                    issues = cache[productNumberOnly].ToList();
+                    issues = cache[cacheKey].ToList();
 
                     foreach (Update issue in issues) {
-                        issue.SerialNumber = s;
+                        issue.SerialNumber = serialNumber;
                     }
                 } else {
-                    issues = DetectDrivers(s, productLine, productNumber, productFeature);
-                    cache.Add(productNumberOnly, issues);
+                    issues = DetectDrivers(serialNumber, productLine, productNumber, productFeature);
+                    cache.Add(cacheKey, issues);
                 }
 
                 WebUtil.SaveActionsSizeWithResultUseCDN (issues);
-                FileUtil.SaveToFile (issues, true, s);
+                FileUtil.SaveToFile (issues, true, serialNumber);
             }
         }
 
@@ -155,8 +155,7 @@ namespace MitaLia
                             string desc = HttpUtility.HtmlDecode(swObj.Description?.Trim());
                             // Removes a newline or carriage return only when a space follows it,
                             // plus every tab.
-                            string replacement = Regex.Replace(desc, "(?:\r\n |\n |\r |\t)", string.Empty);
-                            action.AdditionalInfo = replacement;
+                            action.AdditionalInfo = Regex.Replace(desc, "(?:\r\n |\n |\r |\t)", string.Empty);
                         }
 
                         action.ActionSource = ActionSourceEnum.SSF;
