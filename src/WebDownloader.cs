@@ -510,7 +510,7 @@ namespace MitaLia
             size = 0;
             if (this.DownloadSizeAdvisory != 0)
             {
-                size = (UInt64)this.DownloadSizeAdvisory;
+                size = this.DownloadSizeAdvisory;
             }
             else if (this.DownloadSize != 0)
             {
@@ -821,7 +821,7 @@ namespace MitaLia
                             downloadState = BG_JOB_STATE.BG_JOB_STATE_ERROR;
                         }
                     }
-                    bool isDownloading = false;
+                    bool isQueuedTooLong = false;
                     if (downloadState == BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                     {
                         ErrorCode = "-2";
@@ -883,11 +883,10 @@ namespace MitaLia
                                     {
                                         //when BITS job get stuck in Queued for 60 seconds
                                         downloadJob.Cancel();
-                                        // This flag does not mean "downloading". It marks "queued
-                                        // too long" and sends the job to the WebClient fallback
-                                        // below. The state stays QUEUED, though, so the completion
-                                        // check that follows never sees it.
-                                        isDownloading = true;
+                                        // The flag sends the job to the WebClient fallback below.
+                                        // The state stays QUEUED, though, so the completion check
+                                        // that follows never sees it.
+                                        isQueuedTooLong = true;
                                         if (LogUtil.IsDebug)
                                             LogUtil.LogDebugMessage("[Info]Download job is canceled due to it is in BG_JOB_STATE_QUEUED status for a minute", LogUtil.IndentType.None);
                                     }
@@ -934,7 +933,7 @@ namespace MitaLia
                             RaiseCompletionEvent();
                         }
                         else if (downloadState == BG_JOB_STATE.BG_JOB_STATE_ERROR ||
-                            downloadState == BG_JOB_STATE.BG_JOB_STATE_CANCELLED || isDownloading)
+                            downloadState == BG_JOB_STATE.BG_JOB_STATE_CANCELLED || isQueuedTooLong)
                         {
                             if (jobTimer != null)
                             {
