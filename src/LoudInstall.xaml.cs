@@ -44,7 +44,7 @@ namespace MitaLia
 
             var task = InstallSoftware(update);
             
-            if (await Task.WhenAny(task, Task.Delay((int)TimeSpan.FromMinutes(30).TotalMilliseconds, this._source.Token)) != task)
+            if (await Task.WhenAny(task, Task.Delay(SharedCommon.UPDATE_INSTALL_TIMEOUT, this._source.Token)) != task)
             {
                 if (LogUtil.IsDebug)
                     LogUtil.LogDebugMessage("Loud installation timeout.");

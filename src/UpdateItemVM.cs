@@ -25,8 +25,8 @@ namespace MitaLia
 			_actionItemImportance = update.ActionImportance;
 			_isApplicable = update.IsApplicable;
 			_updateResult = update.Result;
-			_detectedDate = (DateTime?)update.DetectedDate;
-			_changeDate = (DateTime?)update.StatusChangeDate;
+			_detectedDate = update.DetectedDate;
+			_changeDate = update.StatusChangeDate;
 
 			// Result values not listed here leave completion null, and that null is what keeps the
 			// row selectable (see EnableSelect).

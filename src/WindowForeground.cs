@@ -43,7 +43,7 @@ namespace MitaLia
 			winForm.Activate();
 
 			// Sending a blank Ctrl event allows the Activate to work.  Very counter intuitive.
-			keybd_event((byte)VK_LCONTROL, 0x45, (uint)(EXTENDEDKEY | 0), 0);
+			keybd_event((byte)VK_LCONTROL, 0x45, (uint)EXTENDEDKEY, 0);
 			keybd_event((byte)VK_LCONTROL, 0x45, (uint)(EXTENDEDKEY | KEYUP), 0);
 
 			// The raw Win32 call runs after the synthetic key press, which counts as recent input
