@@ -140,12 +140,12 @@ namespace MitaLia
             //Need to catch error where lastcheckstring is corrupted
             if (bLastCheck)
             {
-                DateTime temp;
+                DateTime lastCheck;
 
-                if (DateTime.TryParse(SharedCommon.LastCheck, out temp))
+                if (DateTime.TryParse(SharedCommon.LastCheck, out lastCheck))
                 {
                     //No check was done earlier as last check is more than 5 years earlier
-                    if (DateTime.Now.Year - temp.Year > 5)
+                    if (DateTime.Now.Year - lastCheck.Year > 5)
                     {
                         bLastCheck = false;
                     }
@@ -265,7 +265,7 @@ namespace MitaLia
                     {
                         cbAutoInstall.Visibility = Visibility.Collapsed;
                     }
-                    cbAutoInstall.IsChecked = SharedCommon.AutoInstall == null ? true : (bool)SharedCommon.AutoInstall;
+                    cbAutoInstall.IsChecked = SharedCommon.AutoInstall ?? true;
                 }
             }
             SetInstallDetails();
@@ -305,9 +305,8 @@ namespace MitaLia
         /// </summary>
         private void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            var list = new List<Update>();
             // load previous data from file first
-            list = FileUtil.LoadFromFile(new List<string>() { SharedCommon.SerialNumberToScan });
+            var list = FileUtil.LoadFromFile(new List<string>() { SharedCommon.SerialNumberToScan });
             if (WebUtil.SaveActionsSizeWithResultUseCDN(list))
             {
                 FileUtil.SaveToFile(list, false, SharedCommon.SerialNumberToScan);
@@ -387,7 +386,7 @@ namespace MitaLia
 
             // Install, postpone and dismiss actions are reachable only while at least one
             // applicable update is selected.
-            epInstall.IsEnabled = totalSelected == 0 ? false : true;
+            epInstall.IsEnabled = totalSelected != 0;
             epLog.Visibility = logUpdateList.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         }
 
@@ -417,11 +416,11 @@ namespace MitaLia
 
                 if (SharedCommon.InstallLevel == "3")
                 {
-                    IEnumerable<Update> recCri = _activeUpdateList.Where(o => (o.ActionItemImportance == ActionImportanceEnum.Critical || o.ActionItemImportance == ActionImportanceEnum.Recommended) && o.ActionItemType == ActionTypeEnum.Update).Select(o => o.Update);
+                    IEnumerable<Update> criticalAndRecommended = _activeUpdateList.Where(o => (o.ActionItemImportance == ActionImportanceEnum.Critical || o.ActionItemImportance == ActionImportanceEnum.Recommended) && o.ActionItemType == ActionTypeEnum.Update).Select(o => o.Update);
 
-                    if (recCri != null)
+                    if (criticalAndRecommended != null)
                     {
-                        updateList.AddRange(recCri.ToList());
+                        updateList.AddRange(criticalAndRecommended.ToList());
                     }
                 }
 
