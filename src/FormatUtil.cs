@@ -23,7 +23,7 @@ namespace MitaLia
         {
             try
             {
-                var T = new Translations();
+                var translations = new Translations();
                 var formatString = parameter as string;
                 string unit = "";
                 if ((formatString != null) && (value != null))
@@ -56,8 +56,7 @@ namespace MitaLia
                     }
                     else if (formatString.Contains("@I")) //int
                     {
-                        int _int =  Convert.ToInt32(value);
-                        return _int.ToString();
+                        return Convert.ToInt32(value).ToString();
                     }
                     else if (formatString.Contains("@S") )
                     {
@@ -66,7 +65,7 @@ namespace MitaLia
                         // "".
                         if (!String.IsNullOrEmpty((string)value) && Convert.ToInt32((string)value) > 1)
                         {
-                            unit = (string)value + " " + T.GetTranslationFromKey("GLB_Mhz");
+                            unit = (string)value + " " + translations.GetTranslationFromKey("GLB_Mhz");
                         }
 
                         return unit;
@@ -75,14 +74,14 @@ namespace MitaLia
                     {
                         // "@D" shows a zero-based index as one-based: 0 becomes the STG_Disks text
                         // plus " 1".
-                        int _disk = Convert.ToInt32(value) + 1;
-                        return T.GetTranslationFromKey("STG_Disks") +" "+ _disk.ToString();
+                        int diskNumber = Convert.ToInt32(value) + 1;
+                        return translations.GetTranslationFromKey("STG_Disks") +" "+ diskNumber.ToString();
                     }
                     else if (formatString.Contains("@F")) //disk
                     {
                         if (String.IsNullOrEmpty((string)value))
                         {
-                            return T.GetTranslationFromKey("TS_LocalDsk");
+                            return translations.GetTranslationFromKey("TS_LocalDsk");
                         }
                         else
                         {
