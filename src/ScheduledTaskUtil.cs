@@ -244,7 +244,7 @@ namespace MitaLia
         /// gets the task day of week for the scan day setting
         /// </summary>
         /// <returns>day of week flag</returns>
-        private static short geDailyName()
+        private static short getScanDayOfWeek()
         {
             switch (SharedCommon.ScanDayofWeekSetting)
             {
@@ -385,7 +385,7 @@ namespace MitaLia
         /// </summary>
         /// <param name="iVal">value to pad</param>
         /// <returns>padded string</returns>
-        private static string convertDouble(int iVal)
+        private static string padToTwoDigits(int iVal)
         {
             string strVal = iVal.ToString();
 
@@ -501,7 +501,7 @@ namespace MitaLia
                             dailyTrigger.Id = "Daily";
                             dailyTrigger.StartBoundary = strStartTime;
                             dailyTrigger.EndBoundary = strExpireTime;
-                            dailyTrigger.DaysInterval = (short)1;
+                            dailyTrigger.DaysInterval = 1;
                             dailyTrigger.RandomDelay = "PT60M";
                             task.Settings.RunOnlyIfIdle = false;
                             task.Settings.IdleSettings.RestartOnIdle = false;
