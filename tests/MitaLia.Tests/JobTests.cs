@@ -31,7 +31,7 @@ namespace MitaLia.Tests
                 + "],\"DetectionKey\":\"" + DetectionKey.Replace("\\", "\\\\") + "\",\"DetectionValue\":\"" + guid + "\"}";
         }
 
-        // Job 1: start
+        // Start
         [Fact]
         public void StartFindsPendingUpdatesOfEveryDeviceAndKeepsTheUpdateType()
         {
@@ -54,7 +54,7 @@ namespace MitaLia.Tests
             Assert.Equal(new[] { "a", "d" }, kept.ConvertAll(o => o.Guid));
         }
 
-        // Job 4: check for updates, this PC
+        // Check for updates, this PC
         [Fact]
         public void PCScanSavesTheApplicableCatalogEntries()
         {
@@ -88,7 +88,7 @@ namespace MitaLia.Tests
             }
         }
 
-        // Job 4: check for updates, a printer
+        // Check for updates, a printer
         [Fact]
         public void PrinterScanWithAnUnreadableListFails()
         {
@@ -102,7 +102,7 @@ namespace MitaLia.Tests
             Assert.Empty(result.ScanResult);
         }
 
-        // Job 3: main page
+        // Main page
         [Fact]
         public void MainPageGetsTheDownloadSizes()
         {
@@ -120,7 +120,7 @@ namespace MitaLia.Tests
             }
         }
 
-        // Job 7: postpone and dismiss
+        // Postpone and dismiss
         [Fact]
         public void PostponedAndDismissedUpdatesAreNotActiveUntilThePostponementEnds()
         {
@@ -143,7 +143,7 @@ namespace MitaLia.Tests
             Assert.Equal(IssueResult.NewDetected, expired.PostponeStatus);
         }
 
-        // Job 5: install
+        // Install
         [Fact]
         public void InstallRejectsAnUnsignedDownloadAndAMissingFile()
         {
@@ -164,7 +164,7 @@ namespace MitaLia.Tests
             Assert.Equal(IssueResult.FailDownload, InstallHelper.InstallSoftpaq(neverDownloaded, false).Result);
         }
 
-        // Job 5: install, downloads that cannot start, fail or come with no length
+        // Install, downloads that cannot start, fail or come with no length
         [Fact]
         public void DownloadsEndWhenTheyCannotRunAndKeepTheSizeTheyWereGiven()
         {
@@ -192,7 +192,7 @@ namespace MitaLia.Tests
             }
         }
 
-        // Job 10: restart prompt
+        // Restart prompt
         [Fact]
         public void RebootTaskRunsOnlyAProgramInTheProductFolders()
         {
@@ -213,7 +213,7 @@ namespace MitaLia.Tests
             }
         }
 
-        // Job 11: after a restart
+        // After a restart
         [Fact]
         public void AfterARestartPendingInstallsAreChecked()
         {
@@ -253,7 +253,7 @@ namespace MitaLia.Tests
             Assert.Equal(IssueResult.SuccessNoReboot, driver.Result);
         }
 
-        // Jobs 13 and 8: summary on exit, auto-install
+        // Summary on exit, auto-install
         [Fact]
         public void SummaryOnExitCarriesTheUpdatesAndSettings()
         {
@@ -289,7 +289,7 @@ namespace MitaLia.Tests
             Assert.Equal(new[] { (int)Status.Detected, (int)Status.Ignored }, skippedHistory.ConvertAll(o => o.Status));
         }
 
-        // Job 15: texts
+        // Texts
         [Fact]
         public void TextsComeInTheUsersLanguage()
         {
