@@ -293,7 +293,7 @@ namespace MitaLia
         /// Determine if device is a notebook
         /// </summary>
         /// <returns>boolean value for device being a notebook</returns>
-        public static bool IsNotebookProductAsync()
+        public static bool IsNotebookProduct()
         {            
             try
             {
@@ -330,7 +330,7 @@ namespace MitaLia
             }
             catch (Exception exception)
             {
-                LogUtil.LogDebugMessage("IsNotebookProductAsync - Exception: " + exception.Message, LogUtil.IndentType.None);
+                LogUtil.LogDebugMessage("IsNotebookProduct - Exception: " + exception.Message, LogUtil.IndentType.None);
             }           
             // The method also returns true when the query fails or returns no enclosure, so the
             // notebook image is the default for an unknown chassis.
@@ -375,7 +375,7 @@ namespace MitaLia
                 default:
                     // Any unrecognised product type falls back to a WMI chassis check to choose
                     // between the notebook and desktop images.
-                    if (IsNotebookProductAsync())
+                    if (IsNotebookProduct())
                     {
                         model = "/MitaLia;component/Images/Notebook.png"; //NotebookProduct
                     }

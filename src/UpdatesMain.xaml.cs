@@ -206,7 +206,7 @@ namespace MitaLia
                 }
                 else
                 {
-                    DeviceUtil.IsNotebookProductAsync();
+                    DeviceUtil.IsNotebookProduct();
                     imgDevice.Source = new BitmapImage(new Uri(DeviceUtil.GetDefaultImagePath(), UriKind.RelativeOrAbsolute));
                 }
             }
