@@ -38,9 +38,9 @@ namespace MitaLia
         private int _currentInstallIndex;
 
         /// <summary>
-        /// 安装软件包的数量。
+        /// 正在下载和安装的软件包的index。
         /// </summary>
-        private int _installUpdatesNumber;
+        private int _installingIndex;
 
         /// <summary>
         /// 需非静默安装的软件包Guid列表。
@@ -211,7 +211,7 @@ namespace MitaLia
             {
                 for (int index = 0; index < installPackageCount; index++)
                 {
-                    _installUpdatesNumber = index;
+                    _installingIndex = index;
                     //停止按钮可用
                     SharedCommon.UpdateUI(() => btnStop.IsEnabled = true);
 
@@ -803,7 +803,7 @@ namespace MitaLia
         private void Downloader_OnDownloadProgress(object sender, WebDownloader.DownloadProgress e)
         {
             double percent = e.ProgressPercentage / 100.0;
-            (_downloadList[_installUpdatesNumber] as DownloadItem).DownloadPercentage = percent;
+            (_downloadList[_installingIndex] as DownloadItem).DownloadPercentage = percent;
         }
 
         /// <summary>
