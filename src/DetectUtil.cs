@@ -220,9 +220,7 @@ namespace MitaLia
                 // The cast to uint keeps a low half at or above 2^31 from being sign-extended into
                 // the high half.
                 DateTime dt = DateTime.FromFileTimeUtc(((long)fileTimeStruct.dwHighDateTime << 32) + (uint)fileTimeStruct.dwLowDateTime);
-                TimeZoneInfo destinationTime = TimeZoneInfo.Local;
-                TimeZoneInfo sourceTime = TimeZoneInfo.Utc;
-                dateTime = TimeZoneInfo.ConvertTime(dt, sourceTime, destinationTime);
+                dateTime = TimeZoneInfo.ConvertTime(dt, TimeZoneInfo.Utc, TimeZoneInfo.Local);
             }
 
             return dateTime;
@@ -241,8 +239,7 @@ namespace MitaLia
                 // the value.
                 uptime.NextValue();
                 TimeSpan span = TimeSpan.FromSeconds(uptime.NextValue());
-                DateTime sysUpTime = DateTime.Now;
-                sysUpTime = sysUpTime.Subtract(span);
+                DateTime sysUpTime = DateTime.Now.Subtract(span);
                 uptime.Dispose();
                 return sysUpTime;
             }
